@@ -317,6 +317,7 @@ namespace GarsaNex.PAW.LicenseServer
 
         public void Disconnect(string IpAddress)
         {
+            RemoveClient(OperationContext.Current.GetCallbackChannel<IPAWCallBack>());
         }
 
         public void KeepConnection(string IpAddress)
