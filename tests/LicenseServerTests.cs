@@ -161,6 +161,7 @@ namespace GarsaNex.PAW.LicenseServer.Tests
             Assert.NotEmpty(error);
             Assert.Contains("app=00002 sys=" + ProductKey + manager.GetSystemInfo(), standIn.ToString());
             Assert.Contains("<Key></Key>", File.ReadAllText(Folder + "Settings.xml"));
+            Assert.Contains("<ActivationKey></ActivationKey>", File.ReadAllText(Folder + "Settings.xml"));
             Assert.False(manager.IsActivate(out error));
         }
 
