@@ -160,8 +160,9 @@ namespace GarsaNex.PAW.LicenseServer.Tests
             Assert.False(manager.ActivationByInternet(ProductKey, out error));
             Assert.NotEmpty(error);
             Assert.Contains("app=00002 sys=" + ProductKey + manager.GetSystemInfo(), standIn.ToString());
-            Assert.Contains("<Key></Key>", File.ReadAllText(Folder + "Settings.xml"));
-            Assert.Contains("<ActivationKey></ActivationKey>", File.ReadAllText(Folder + "Settings.xml"));
+            string settings = File.ReadAllText(Folder + "Settings.xml");
+            Assert.Contains("<Key></Key>", settings);
+            Assert.Contains("<ActivationKey></ActivationKey>", settings);
             Assert.False(manager.IsActivate(out error));
         }
 

@@ -74,9 +74,10 @@ namespace System.Management
                     break;
                 }
                 int pos = line.IndexOf(':');
-                if (pos > 0 && !first.ContainsKey(line.Substring(0, pos).Trim()))
+                string name = pos > 0 ? line.Substring(0, pos).Trim() : null;
+                if (name != null && !first.ContainsKey(name))
                 {
-                    first.Add(line.Substring(0, pos).Trim(), line.Substring(pos + 1).Trim());
+                    first.Add(name, line.Substring(pos + 1).Trim());
                 }
             }
             return string.Join("-", fields.Where(first.ContainsKey).Select(f => first[f]));
