@@ -8,10 +8,9 @@ namespace GarsaNex.PAW.LicenseServer
         public static string GetEnumResourceString(Object enumValue)
         {
             Type type = enumValue.GetType();
-            string enumValueName = Enum.GetName(enumValue.GetType(), enumValue);
+            string enumValueName = Enum.GetName(type, enumValue);
             string resourceKey = string.Format("{0}_{1}", type.Name, enumValueName);
-            string rValue = Properties.Resources.ResourceManager.GetString(resourceKey);
-            return rValue;
+            return Properties.Resources.ResourceManager.GetString(resourceKey);
         }
     }
 }
