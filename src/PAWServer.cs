@@ -86,11 +86,9 @@ namespace GarsaNex.PAW.LicenseServer
         public string GetLicenseType()
         {
             string result = "";
-            LicenseTypes typeresult = LicenseTypes.NOT_SPECIFIED;
             try
             {
-                typeresult = (LicenseTypes)licenseManager.GetLicenseType;
-                result = Utilities.GetEnumResourceString(typeresult);
+                result = Utilities.GetEnumResourceString((LicenseTypes)licenseManager.GetLicenseType);
             }
             catch (Exception ex)
             {
@@ -259,8 +257,8 @@ namespace GarsaNex.PAW.LicenseServer
             remainDays = null;
             try
             {
-                licenseType = (int)licenseManager.GetLicenseType;
-                remainDays = (int)licenseManager.RemainDay;
+                licenseType = licenseManager.GetLicenseType;
+                remainDays = licenseManager.RemainDay;
 
                 bool isContainClients = clients.ContainsValue(c.IpAddress);      
                 if(IsActive)
