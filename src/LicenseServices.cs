@@ -26,7 +26,7 @@ namespace GarsaNex.PAW.LicenseServer
     }
     #endregion
 
-    #region Manager Contrats
+    #region Manager Contracts
     [ServiceContract(CallbackContract = typeof(IPAWCallBackManager), SessionMode = SessionMode.Required)]
     public interface IPAWManager
     {
